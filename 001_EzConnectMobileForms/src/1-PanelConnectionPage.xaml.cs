@@ -2,11 +2,9 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using XLabs.Forms.Controls;
-using XLabs.Ioc;
 
 namespace EzConnectMobileForms
 {
-    [XamlFilePath("Pages/1-PanelConnectionPage.xaml")]
     public partial class PanelConnectionPage : ContentPage
     {
         App _app;

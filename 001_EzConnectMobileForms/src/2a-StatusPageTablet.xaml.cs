@@ -1,5 +1,3 @@
-using EzConnectDataModel;
-using EzConnectMobileForms.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

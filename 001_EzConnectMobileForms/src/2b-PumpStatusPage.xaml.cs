@@ -99,7 +99,7 @@ namespace EzConnectMobileForms
                 buttonPump1HOA.BackgroundColor = Color.FromHex("95C940");
 
             // Hide Pump2 if the system is in Single mode
-            if ((PumpConfigurationEnum)EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(SettingIdEnum.PumpConfig).Value == PumpConfigurationEnum.Single)
+            if ((PumpConfigurationEnum)EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(SettingIdEnum.PumpConfig).Value == PumpConfigurationEnum.Simplex)
             {
                 // While pump 2 is hidden, its labels keep whatever text they last had. They are
                 // only refreshed in the dual-pump branch.

@@ -385,7 +385,7 @@ namespace EzConnectMobileForms
 
                 wInt = GetSettingsValue(SettingIdEnum.MaxLevel);
                 EventStream[38] = (byte)(wInt / 256);
-                EventStream[39] = (byte)(wInt - (EventStream[21] * 256));
+                EventStream[39] = (byte)(wInt - (EventStream[38] * 256));
 
                 EventStream[40] = (byte)((PumpSequenceEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.SensorUnits).Value);
                 EventStream[41] = (byte)((PumpSequenceEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.PumpConfig).Value);
@@ -428,7 +428,7 @@ namespace EzConnectMobileForms
 
         private short GetSettingsValue(SettingIdEnum id)
         {
-            Setting _settingsItem = EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(id);
+            SettingItem _settingsItem = EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(id);
 
             //convert the text to a integer value
             double workInt = double.Parse(_settingsItem.StringValue);

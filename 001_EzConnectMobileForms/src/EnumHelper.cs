@@ -88,11 +88,11 @@ namespace EzConnectMobileForms
 			string value = string.Empty;
 			switch (status)
 			{
-				case LevelTransmitterEnum.Transmitter40InchMaxRange:
+				case LevelTransmitterEnum.LT_40:
 					value = "40";
 					break;
 
-				case LevelTransmitterEnum.Transmitter100InchMaxRange:
+				case LevelTransmitterEnum.LT_100:
 				default:
 					value = "100";
 					break;
@@ -119,11 +119,11 @@ namespace EzConnectMobileForms
 			int value = 0;
 			switch (status)
 			{
-				case LevelTransmitterEnum.Transmitter40InchMaxRange:
+				case LevelTransmitterEnum.LT_40:
 					value = 40;
 					break;
 
-				case LevelTransmitterEnum.Transmitter100InchMaxRange:
+				case LevelTransmitterEnum.LT_100:
 				default:
 					value = 100;
 					break;

@@ -261,7 +261,7 @@ namespace EzConnectMobileForms
             // the device locale is.
             double cLevel = double.Parse(cLevelString, CultureInfo.InvariantCulture);
 
-            if((PumpingDirectionEnum)EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(SettingIdEnum.PumpDirection).Value == PumpingDirectionEnum.EmptyPond)
+            if((PumpingDirectionEnum)EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(SettingIdEnum.PumpDirection).Value == PumpingDirectionEnum.Down)
             {
                 // Pump draining pond
                 if(cLevel < stopLevel)
