@@ -18,6 +18,7 @@ namespace EzConnectMobile.Tests
     public class TestApp
     {
         public readonly App App;
+        readonly StringWriter _output = new StringWriter();
 
         public TestApp(bool tablet = false, string panels = null)
         {
@@ -30,8 +31,12 @@ namespace EzConnectMobile.Tests
                 File.WriteAllText(file, panels);
                 Environment.SetEnvironmentVariable("EZCONNECT_PANELS", file);
             }
+            Console.SetOut(TextWriter.Synchronized(_output));
             App = MainActivity.Start(tablet);
         }
+
+        /// <summary>What the phone printed: tabs, modal pages, alerts and action sheets with their answers.</summary>
+        public string Said => _output.ToString();
 
         public static T OnMain<T>(Func<T> function) => Phone.Invoke(function);
 
