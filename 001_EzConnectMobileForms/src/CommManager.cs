@@ -478,7 +478,7 @@ namespace EzConnectMobileCore
 
         /// <summary>
         /// Sends one frame and waits for the panel's answer. Returns its data, or null where the
-        /// answer is missing, malformed, or an exception (a refusal).
+        /// answer is missing, malformed, or an exception (a refusal); those count as failed.
         /// </summary>
         async Task<byte[]> Exchange(byte function, params byte[] data)
         {
@@ -519,7 +519,7 @@ namespace EzConnectMobileCore
 
             bool valid = answer != null && answer.Length >= 4 && answer[0] == PanelAddress
                 && Crc(answer, answer.Length - 2) == answer[answer.Length - 2] + answer[answer.Length - 1] * 256
-                && (answer[1] & 0x7F) == function;
+                && answer[1] == function;
             if (valid)
             {
                 _packetsReceived++;
@@ -529,7 +529,7 @@ namespace EzConnectMobileCore
                 _packetsFailed++;
             }
             OnPacketErrorsUpdated();
-            if (!valid || answer[1] != function)
+            if (!valid)
             {
                 return null;
             }
