@@ -22,6 +22,8 @@ namespace EzConnectMobile.Tests
             Assert.Equal(new[] { "Connection", "Status", "Pump Status", "Pump", "Level" }, OnMain(() => tabs.Children.Select(c => c.Title).ToArray()));
             Assert.Equal(Color.FromHex("#95C940"), tabs.SelectedTabColor);
             Assert.Contains("[tabs] Connection, Status, Pump Status, Pump, Level", t.Said);
+            Assert.Equal(Color.White, t.Tab<StatusPageTablet>().BackgroundColor);
+            Assert.Equal(Color.FromHex("#7BA930"), View<Label>(t.Tab<PanelConnectionPage>(), "labelStatusPopup").TextColor);
         }
 
         [Fact]
@@ -118,10 +120,14 @@ namespace EzConnectMobile.Tests
             Answer("Timed Dose");
             Tap(pump, "buttonPumpingOperation");
             WaitUntil(() => View<ContentView>(pump, "viewChangesWarning").IsVisible);
+            var hours = View<Picker>(pump, "pickerTimedDoseOnIntervalHours");
+            OnMain(() => hours.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true));
+            Assert.Equal(Color.FromHex("#95C940"), hours.BackgroundColor);
             Edit(pump, "pickerTimedDoseOnIntervalHours", v => ((Picker)v).SelectedIndex = 1);
+            Assert.Equal(Color.FromHex("#F0F0F0"), hours.BackgroundColor);
             Answer("1-2");
             Tap(pump, "buttonPumpingSequence");
-            OnMain(() => pump.FindByName<Button>("buttonApply").Command.Execute(null));
+            Tap(pump, "buttonApply");
             WaitUntil(() => Panel(0)[Register.Dosing] == 1 && !View<ContentView>(pump, "viewChangesWarning").IsVisible);
             Assert.Equal(3600 + 300, Panel(0)[Register.TimeDoseOnTime]);
             Assert.Equal(2, Panel(0)[Register.PumpSequence]);
@@ -129,7 +135,7 @@ namespace EzConnectMobile.Tests
 
             Answer("Simplex");
             Tap(pump, "buttonPumpConfiguration");
-            OnMain(() => pump.FindByName<Button>("buttonCancel").Command.Execute(null));
+            Tap(pump, "buttonCancel");
             WaitUntil(() => View<Button>(pump, "buttonPumpConfiguration").Text == "Duplex");
             Assert.Equal(1, Panel(0)[Register.PumpConfig]);
 
@@ -152,7 +158,7 @@ namespace EzConnectMobile.Tests
             Answer("254");
             Tap(level, "buttonLevelTransducerRange");
             Edit(level, "entryAlarmSetpoint", v => ((Entry)v).Text = "90");
-            OnMain(() => level.FindByName<Button>("buttonApply").Command.Execute(null));
+            Tap(level, "buttonApply");
             WaitUntil(() => Panel(0)[Register.SensorUnits] == 1 && Text(level, "labelChangesWarning") != "Writing Settings..." && !View<ContentView>(level, "viewChangesWarning").IsVisible);
             Assert.Equal(new[] { 1, 102, 90, 61, 41, 20 }, new[] { Register.MaxLevel, Register.OpRange, Register.AlarmLevel, Register.OverrideLevel, Register.StartLevel, Register.StopLevel }.Select(r => Panel(0)[r]));
             Assert.Equal("38 cm", Text(t.Tab<StatusPageTablet>(), "labelLevelHeight"));
@@ -160,7 +166,7 @@ namespace EzConnectMobile.Tests
 
             Answer("Inches");
             Tap(level, "buttonLevelUnits");
-            OnMain(() => level.FindByName<Button>("buttonCancel").Command.Execute(null));
+            Tap(level, "buttonCancel");
             WaitUntil(() => View<Button>(level, "buttonLevelUnits").Text == "Centimeters");
             Assert.Equal("20", View<Entry>(level, "entryStopSetpoint").Text);
         }
@@ -171,12 +177,12 @@ namespace EzConnectMobile.Tests
             var t = new TestApp();
             t.Connect();
             var pump = t.Tab<PumpSettingsPage>();
-            OnMain(() => pump.FindByName<Button>("buttonSaveSettings").Command.Execute(null));
+            Tap(pump, "buttonSaveSettings");
             var save = t.Modal<SaveLoadSettingsPage>();
             Type(save, "entryEnterFileName", "Site.json");
             Tap(save, "buttonSaveSettings");
             WaitUntil(() => !t.ModalOpen);
-            OnMain(() => pump.FindByName<Button>("buttonSaveSettings").Command.Execute(null));
+            Tap(pump, "buttonSaveSettings");
             save = t.Modal<SaveLoadSettingsPage>();
             Type(save, "entryEnterFileName", "Site.json");
             Tap(save, "buttonSaveSettings");
@@ -184,7 +190,7 @@ namespace EzConnectMobile.Tests
             string folder = Path.Combine(Home, "Documents", "EzConnect", "Settings");
             Assert.Equal(new[] { "CLSettings_Site(1).json", "CLSettings_Site.json", "PSettings_Site(1).json", "PSettings_Site.json" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
 
-            OnMain(() => pump.FindByName<Button>("buttonSaveSettings").Command.Execute(null));
+            Tap(pump, "buttonSaveSettings");
             save = t.Modal<SaveLoadSettingsPage>();
             Assert.Equal("2", Text(save, "labelNumberOfFiles"));
             Type(save, "entryEnterFileName", "Other.json");
@@ -198,15 +204,15 @@ namespace EzConnectMobile.Tests
 
             Answer("Simplex");
             Tap(pump, "buttonPumpConfiguration");
-            OnMain(() => pump.FindByName<Button>("buttonLoadSettings").Command.Execute(null));
+            Tap(pump, "buttonLoadSettings");
             var load = t.Modal<SaveLoadSettingsPage>();
             Answer("Load");
             Pick(load, 0);
             WaitUntil(() => !t.ModalOpen && View<ContentView>(pump, "viewChangesWarning").IsVisible);
             Assert.Equal("Duplex", View<Button>(pump, "buttonPumpConfiguration").Text);
 
-            OnMain(() => pump.FindByName<Button>("buttonCancel").Command.Execute(null));
-            OnMain(() => pump.FindByName<Button>("buttonLoadSettings").Command.Execute(null));
+            Tap(pump, "buttonCancel");
+            Tap(pump, "buttonLoadSettings");
             load = t.Modal<SaveLoadSettingsPage>();
             Answer("Delete", "Yes");
             Pick(load, 0);

@@ -157,7 +157,7 @@ namespace EzConnectMobile.Tests
             Edit(level, "entryStopSetpoint", v => ((Entry)v).Text = "21.5");
             var pump = t.Tab<PumpSettingsPage>();
             Edit(pump, "pickerTimedDoseOnIntervalSeconds", v => ((Picker)v).SelectedIndex = 30);
-            OnMain(() => level.FindByName<Button>("buttonApply").Command.Execute(null));
+            Tap(level, "buttonApply");
             WaitUntil(() => Panel(1)[Register.StopLevel] == 215);
             WaitUntil(() => Panel(1)[Register.TimeDoseOnTime] == 150);
             WaitUntil(() => 21.5.Equals(EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(SettingIdEnum.StopLevel).Value));
@@ -212,7 +212,7 @@ namespace EzConnectMobile.Tests
             t.Connect();
             var level = t.Tab<LevelSettingsPage>();
             Edit(level, "entryGaugeRange", v => ((Entry)v).Text = "0");
-            OnMain(() => level.FindByName<Button>("buttonApply").Command.Execute(null));
+            Tap(level, "buttonApply");
             WaitUntil(() => t.Said.Contains("Error Writing Settings"));
             Assert.Equal(40, Panel(0)[Register.OpRange]);
             Assert.NotEqual("0", Text(t.Tab<PanelConnectionPage>(), "labelPacketsFailed"));
@@ -237,10 +237,10 @@ namespace EzConnectMobile.Tests
             t.Connect(1, "654321");
             var before = EzConnectStatus.Instance.PumpSettings.Concat(EzConnectStatus.Instance.CLevelSettings).Select(s => s.Value).ToList();
             var pump = t.Tab<PumpSettingsPage>();
-            OnMain(() => pump.FindByName<Button>("buttonSaveSettings").Command.Execute(null));
+            Tap(pump, "buttonSaveSettings");
             Tap(t.Modal<SaveLoadSettingsPage>(), "buttonSaveSettings");
             WaitUntil(() => !t.ModalOpen);
-            OnMain(() => pump.FindByName<Button>("buttonLoadSettings").Command.Execute(null));
+            Tap(pump, "buttonLoadSettings");
             var load = t.Modal<SaveLoadSettingsPage>();
             Answer("Load");
             OnMain(() => View<ListView>(load, "listView").SelectedItem = ((System.Collections.IList)View<ListView>(load, "listView").ItemsSource)[0]);
