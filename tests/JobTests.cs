@@ -92,12 +92,13 @@ namespace EzConnectMobile.Tests
         [Fact]
         public void Job05_PumpControlsSetHoaAndEraseAfterYes()
         {
-            var t = new TestApp();
+            var t = new TestApp(tablet: true);
             t.Connect();
+            var pumps = t.Tab<PumpStatusPage>();
             var status = t.Tab<StatusPageTablet>();
             Answer("Off");
-            Tap(status, "buttonPump2HOA");
-            WaitUntil(() => View<Button>(status, "buttonPump2HOA").Text == "OFF");
+            Tap(pumps, "buttonPump2HOA");
+            WaitUntil(() => View<Button>(pumps, "buttonPump2HOA").Text == "OFF" && View<Button>(status, "buttonPump2HOA").Text == "OFF");
             Assert.Equal(0, Panel(0)[Register.Pump2HOA]);
             Assert.Equal(2, Panel(0)[Register.Pump1HOA]);
 
@@ -195,7 +196,7 @@ namespace EzConnectMobile.Tests
             Assert.Equal("2", Text(save, "labelNumberOfFiles"));
             Type(save, "entryEnterFileName", "Other.json");
             Answer("Rename", "Yes");
-            Pick(save, 0);
+            PickRow(save, 0);
             WaitUntil(() => Text(save, "labelNumberOfFiles") == "2" && File.Exists(Path.Combine(folder, "CLSettings_Other.json")));
             Assert.Equal(4, Directory.GetFiles(folder).Length);
             Assert.True(File.Exists(Path.Combine(folder, "PSettings_Other.json")));
@@ -207,7 +208,7 @@ namespace EzConnectMobile.Tests
             Tap(pump, "buttonLoadSettings");
             var load = t.Modal<SaveLoadSettingsPage>();
             Answer("Load");
-            Pick(load, 0);
+            PickRow(load, 0);
             WaitUntil(() => !t.ModalOpen && View<ContentView>(pump, "viewChangesWarning").IsVisible);
             Assert.Equal("Duplex", View<Button>(pump, "buttonPumpConfiguration").Text);
 
@@ -215,18 +216,9 @@ namespace EzConnectMobile.Tests
             Tap(pump, "buttonLoadSettings");
             load = t.Modal<SaveLoadSettingsPage>();
             Answer("Delete", "Yes");
-            Pick(load, 0);
+            PickRow(load, 0);
             WaitUntil(() => Text(load, "labelNumberOfFiles") == "1");
             Assert.Equal(2, Directory.GetFiles(folder).Length);
-        }
-
-        static void Pick(Page page, int row)
-        {
-            OnMain(() =>
-            {
-                var list = page.FindByName<ListView>("listView");
-                list.SelectedItem = ((System.Collections.IList)list.ItemsSource)[row];
-            });
         }
 
         [Fact]
@@ -247,17 +239,17 @@ namespace EzConnectMobile.Tests
 
             Type(log, "entryEnterFileName", "Renamed.EZI");
             Answer("Rename", "Yes");
-            Pick(log, 0);
+            PickRow(log, 0);
             WaitUntil(() => File.Exists(Path.Combine(folder, "Renamed.EZI")) && !File.Exists(Path.Combine(folder, "Station.EZI")));
 
             Answer("Email");
-            Pick(log, 0);
+            PickRow(log, 0);
             string outbox = Path.Combine(Home, "Documents", "EzConnect", "Outbox");
             WaitUntil(() => Directory.Exists(outbox) && Directory.GetFiles(outbox, "*.eml").Length == 1);
             Assert.Contains("Renamed.EZI", File.ReadAllText(Directory.GetFiles(outbox).Single()));
 
             Answer("Delete", "Yes");
-            Pick(log, 0);
+            PickRow(log, 0);
             WaitUntil(() => Text(log, "labelNumberOfFiles") == "0");
             Assert.Empty(Directory.GetFiles(folder));
         }

@@ -243,7 +243,7 @@ namespace EzConnectMobile.Tests
             Tap(pump, "buttonLoadSettings");
             var load = t.Modal<SaveLoadSettingsPage>();
             Answer("Load");
-            OnMain(() => View<ListView>(load, "listView").SelectedItem = ((System.Collections.IList)View<ListView>(load, "listView").ItemsSource)[0]);
+            PickRow(load, 0);
             WaitUntil(() => !t.ModalOpen);
             var after = EzConnectStatus.Instance.PumpSettings.Concat(EzConnectStatus.Instance.CLevelSettings).Select(s => s.Value).ToList();
             Assert.Equal(before.Select(v => v.GetType()), after.Select(v => v.GetType()));

@@ -98,6 +98,16 @@ namespace EzConnectMobile.Tests
             });
         }
 
+        /// <summary>Picks a row of the page's list.</summary>
+        public static void PickRow(Page page, int row)
+        {
+            OnMain(() =>
+            {
+                var list = page.FindByName<ListView>("listView");
+                list.SelectedItem = ((System.Collections.IList)list.ItemsSource)[row];
+            });
+        }
+
         public static SimulatedPanel Panel(int index) => SimulatedPanel.All[index];
 
         /// <summary>Scans from the Connection tab and picks the panel; types the PIN where asked.</summary>
@@ -107,7 +117,7 @@ namespace EzConnectMobile.Tests
             var scan = Modal<ScanForDevicesPage>();
             var list = View<ListView>(scan, "listView");
             WaitUntil(() => ((System.Collections.IList)list.ItemsSource).Count > index);
-            OnMain(() => list.SelectedItem = ((System.Collections.IList)list.ItemsSource)[index]);
+            PickRow(scan, index);
             if (pin != null)
             {
                 Type(scan, "entryPassword", pin);
