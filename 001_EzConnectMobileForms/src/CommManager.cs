@@ -324,6 +324,12 @@ namespace EzConnectMobileCore
             }
         }
 
+        /// <summary>The registers that hold a level in the panel's units.</summary>
+        static bool IsLevel(SettingIdEnum id)
+        {
+            return (id >= SettingIdEnum.StopLevel && id <= SettingIdEnum.AlarmLevel) || id == SettingIdEnum.OpRange;
+        }
+
         bool InTenths()
         {
             return (UnitsOfMeasureEnum)RegisterValues[(int)SettingIdEnum.SensorUnits] == UnitsOfMeasureEnum.TenthsOfInches;
@@ -427,7 +433,7 @@ namespace EzConnectMobileCore
             else
             {
                 double number = Convert.ToDouble(value);
-                if ((IsSetting((SettingIdEnum)register) || register == (int)SettingIdEnum.OpRange) && InTenths())
+                if (IsLevel((SettingIdEnum)register) && InTenths())
                 {
                     number *= 10;
                 }
