@@ -75,6 +75,7 @@ namespace EzConnectMobile.Tests
             Assert.Equal("00:02:00", Show(SettingTypeEnum.PumpRunTimeEdit, "00:02:00"));
             Assert.Equal("", Show(SettingTypeEnum.PumpConfiguration, "Duplex"));
             Assert.Equal("", Show(SettingTypeEnum.SensorUnits, null));
+            Assert.Equal("0", EzConnectStatus.Instance.BlueToothStatus[0].StringValue);
         }
 
         [Fact]

@@ -393,6 +393,7 @@ namespace EzConnectMobileForms
             EzConnectSettings.AddSetting( new SettingItem { SettingId = SettingIdEnum.RevisionNbr, SettingItemType = SettingTypeEnum.Text, Value = "" });
             EzConnectSettings.AddSetting(new SettingItem { SettingId = SettingIdEnum.CurrentDateTime, SettingItemType = SettingTypeEnum.Text, Value ="" });
             EzConnectSettings.AddSetting(new SettingItem { SettingId = SettingIdEnum.CLevelFreq, SettingItemType = SettingTypeEnum.Number, Value = 0 });
+            EzConnectSettings.AddSetting(new SettingItem { SettingId = SettingIdEnum.BlueToothStatus, SettingItemType = SettingTypeEnum.Number, Value = 0 });
 
 
             EzConnectSettings.AddSetting(new SettingItem { SettingId = SettingIdEnum.Pump1Status, SettingItemType = SettingTypeEnum.PumpStatus, Value = PumpStatusEnum.Running });
