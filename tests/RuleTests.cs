@@ -24,7 +24,10 @@ namespace EzConnectMobile.Tests
             text = "12";
             EnumHelper.ConvertUnits(ref text, UnitsOfMeasureEnum.Inches, UnitsOfMeasureEnum.TenthsOfInches);
             Assert.Equal("12.0", text);
-            Assert.Equal(12, EnumHelper.ConvertToInchesFromUnits(12.7, UnitsOfMeasureEnum.TenthsOfInches));
+            text = "20";
+            EnumHelper.ConvertUnits(ref text, UnitsOfMeasureEnum.Centimeters, UnitsOfMeasureEnum.TenthsOfInches);
+            Assert.Equal("7.9", text);
+            Assert.Equal(12.7, EnumHelper.ConvertToInchesFromUnits(12.7, UnitsOfMeasureEnum.TenthsOfInches));
             text = "0";
             Assert.False(EnumHelper.ConvertUnits(ref text, UnitsOfMeasureEnum.Inches, UnitsOfMeasureEnum.Centimeters));
             Assert.Equal("0", text);

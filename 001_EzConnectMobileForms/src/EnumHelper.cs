@@ -162,17 +162,17 @@ namespace EzConnectMobileForms
 		}
 
 		/// <summary>
-		/// Centimeters are rounded half up to whole inches, so 100 cm gives 39.37 + 0.5, cut to 39.
-		/// Other units are cut toward zero, so 12.7 tenths becomes 12.
+		/// Centimeters are divided by 2.54 and other units pass through unchanged, so the fraction
+		/// is kept: 100 cm gives 39.37 and 12.7 tenths stays 12.7.
 		/// </summary>
-		public static int ConvertToInchesFromUnits(double value, UnitsOfMeasureEnum fromUnits)
+		public static double ConvertToInchesFromUnits(double value, UnitsOfMeasureEnum fromUnits)
         {
 			if (fromUnits == UnitsOfMeasureEnum.Centimeters)
 			{
-				value = (int)(value / 2.54 + 0.5);
+				value = value / 2.54;
 			}
 
-			return (int)value;
+			return value;
 		}
 
 
