@@ -68,7 +68,8 @@ namespace EzConnectMobile.Tests
             EzConnectStatus.Instance.EzConnectSettings.GetSettingByRegisterEnum(SettingIdEnum.SensorUnits).Value = UnitsOfMeasureEnum.TenthsOfInches;
             EzConnectStatus.Instance.SettingsUpdated();
             Assert.Equal("12.0", Show(SettingTypeEnum.SensorNumber, 12));
-            Assert.Equal("IDLE", Show(SettingTypeEnum.Text, 0));
+            Assert.Equal("IDLE", Show(SettingTypeEnum.PumpStatus, PumpStatusEnum.Idle));
+            Assert.Equal("1.05", Show(SettingTypeEnum.Text, "1.05"));
             Assert.Equal("RUNNING", Show(SettingTypeEnum.PumpStatus, PumpStatusEnum.Running));
             Assert.Equal(new[] { "OFF", "HAND", "AUTO", "AUTO" }, new object[] { 0, PumpHoaEnum.Hand, 2, -1 }.Select(v => Show(SettingTypeEnum.HoaState, v)));
             Assert.Equal("Timed Dose", Show(SettingTypeEnum.PumpingOperation, PumpingOperationEnum.Timed));

@@ -158,10 +158,8 @@ namespace EzConnectMobileForms
 								return Convert.ToDouble(this.Value).ToString();	
 							}
 						case SettingTypeEnum.PumpStatus:
-						// Plain text items are shown as a pump status, where 0 is IDLE and any
-						// other number is RUNNING.
-						case SettingTypeEnum.Text:
 							{
+								// 0 is IDLE and any other number is RUNNING.
 								if (Convert.ToInt32(this.Value) == 0)
 								{
 									return EnumHelper.ParsePumpStatusStringFromEnum(PumpStatusEnum.Idle);
@@ -206,6 +204,7 @@ namespace EzConnectMobileForms
 							{
 								return EnumHelper.ParsePumpSequenceStringFromEnum((PumpSequenceEnum)this.Value);
 							}
+						case SettingTypeEnum.Text:
 						case SettingTypeEnum.PumpRunTime:
 						case SettingTypeEnum.PumpRunTimeEdit:
 							{
