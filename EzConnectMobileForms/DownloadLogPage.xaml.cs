@@ -387,9 +387,9 @@ namespace EzConnectMobileForms
                 EventStream[38] = (byte)(wInt / 256);
                 EventStream[39] = (byte)(wInt - (EventStream[38] * 256));
 
-                EventStream[40] = (byte)((PumpSequenceEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.SensorUnits).Value);
-                EventStream[41] = (byte)((PumpSequenceEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.PumpConfig).Value);
-                EventStream[42] = (byte)((PumpSequenceEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.Dosing).Value);
+                EventStream[40] = (byte)((UnitsOfMeasureEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.SensorUnits).Value);
+                EventStream[41] = (byte)((PumpConfigurationEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.PumpConfig).Value);
+                EventStream[42] = (byte)((PumpingOperationEnum)_settings.GetSettingByRegisterEnum(SettingIdEnum.Dosing).Value);
 
                 EventStream[43] = 0;
 
@@ -447,15 +447,13 @@ namespace EzConnectMobileForms
         /// </summary>
         private ushort doBuildConfigDate1()
         {
-            ushort wUShort = (ushort)DateTime.Now.Hour;
-            wUShort = (ushort)(wUShort * 2048);     wUShort += (ushort)(DateTime.Now.Day * 64);
-           return (ushort)(wUShort + (DateTime.Now.Year - 2000));
+            return (ushort)(DateTime.Now.Hour * 2048 + DateTime.Now.Day * 64 + (DateTime.Now.Year - 2000));
 
         }
 
         private ushort doBuildConfigDate2()
         {
-            return (ushort)(((ushort)((ushort)(DateTime.Now.Second * 1024)) + (ushort)((ushort)DateTime.Now.Minute * 32)) + (ushort)DateTime.Now.Month);
+            return (ushort)(DateTime.Now.Second * 1024 + DateTime.Now.Minute * 32 + DateTime.Now.Month);
         }
 
         /// <summary>

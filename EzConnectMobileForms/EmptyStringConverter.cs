@@ -8,9 +8,9 @@ namespace EzConnectMobileForms
         public object Convert(object value, System.Type targetType, object parameter, CultureInfo culture)
         {
             // A non-string value throws here instead of being converted.
-            string str1 = (string) value;
+            string name = (string) value;
             // Null, empty or whitespace-only names all display as the placeholder.
-            return (string.IsNullOrWhiteSpace(str1)) ?  "<un-named device>" : (string) str1;
+            return (string.IsNullOrWhiteSpace(name)) ?  "<un-named device>" : name;
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, CultureInfo culture)
