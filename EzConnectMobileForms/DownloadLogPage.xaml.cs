@@ -434,7 +434,7 @@ namespace EzConnectMobileForms
             double workInt = double.Parse(_settingsItem.StringValue);
             // When the unit reports tenths of inches, the displayed value is scaled by 10 before
             // it is cast to short. Any fraction left over is truncated.
-            if ((UnitsOfMeasureEnum)_app._CommManager.RegisterValues[33] == UnitsOfMeasureEnum.TenthsOfInches)
+            if ((UnitsOfMeasureEnum)_app._CommManager.RegisterValues[(int)SettingIdEnum.SensorUnits] == UnitsOfMeasureEnum.TenthsOfInches)
             {
                 workInt = workInt * 10;
             }
@@ -488,8 +488,8 @@ namespace EzConnectMobileForms
             //This is done since the unit can write to the EEPROM events directly from Timer2 interrupt routine and it won't know if the phone is done reading.
             int recordsRead = 16;
             int errors = 0;
-            _app._CommManager.RegisterValues[17] = 1;
-            if (await _app._CommManager.Write(17, (int)1) == false)
+            _app._CommManager.RegisterValues[(int)SettingIdEnum.OperatingMode] = 1;
+            if (await _app._CommManager.Write((int)SettingIdEnum.OperatingMode, 1) == false)
                 return false;
 
             //Now download the events 4080 bytes to queue

@@ -10,10 +10,10 @@ namespace EzConnectMobileForms
             // The bound value must be a boxed int; null or another type throws here.
             int    integerValue = (int) value;
 
-            // Colours follow StoredConnectionState: 2 is green, 1 is blue, and any other value,
+            // Colours follow StoredConnectionState: Authorized is green, Favorite is blue, and any other value,
             // including 0, is red.
-            return (integerValue == 2) ? (Color) Color.FromHex("95C940") :
-                   (integerValue == 1) ? (Color) Color.FromHex("007AFF") : (Color) Color.FromHex("FF4040");
+            return (integerValue == StoredConnectionState.Authorized) ? Color.FromHex("95C940") :
+                   (integerValue == StoredConnectionState.Favorite) ? Color.FromHex("007AFF") : Color.FromHex("FF4040");
         }
 
         public object ConvertBack(object value, System.Type targetType, object parameter, CultureInfo culture)

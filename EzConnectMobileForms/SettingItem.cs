@@ -160,7 +160,7 @@ namespace EzConnectMobileForms
 						case SettingTypeEnum.PumpStatus:
 							{
 								// 0 is IDLE and any other number is RUNNING.
-								if (Convert.ToInt32(this.Value) == 0)
+								if (Convert.ToInt32(this.Value) == (int)PumpStatusEnum.Idle)
 								{
 									return EnumHelper.ParsePumpStatusStringFromEnum(PumpStatusEnum.Idle);
 								}
@@ -173,11 +173,11 @@ namespace EzConnectMobileForms
 							{
 								// 0 is OFF and 1 is HAND. Every other value, negatives included,
 								// shows as AUTO.
-								if (Convert.ToInt32(this.Value) == 0)
+								if (Convert.ToInt32(this.Value) == (int)PumpHoaEnum.Off)
 								{
 									return EnumHelper.ParsePumpHoaStringFromEnum(PumpHoaEnum.Off);
 								}
-								else if (Convert.ToInt32(this.Value) == 1)
+								else if (Convert.ToInt32(this.Value) == (int)PumpHoaEnum.Hand)
 								{
 									return EnumHelper.ParsePumpHoaStringFromEnum(PumpHoaEnum.Hand);
 								}

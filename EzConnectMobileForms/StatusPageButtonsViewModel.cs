@@ -92,7 +92,7 @@ namespace EzConnectMobileForms
             {
                 case "Off":
                     // Send off mode to the pump
-                    _app._CommManager.Pump1HOAToWrite = 0;
+                    _app._CommManager.Pump1HOAToWrite = (int)PumpHoaEnum.Off;
                     // The HOA value is set before the flag so that the flag is only raised once
                     // the value it covers is in place.
                     _app._CommManager.SendHOA = true;
@@ -108,7 +108,7 @@ namespace EzConnectMobileForms
                         if (await _currentPage.DisplayAlert("Hand HOA State", "Are you sure you want to turn the pump on continuously?", "Yes", "No"))
                         {
                             // Send hand mode to the pump
-                            _app._CommManager.Pump1HOAToWrite = 1;
+                            _app._CommManager.Pump1HOAToWrite = (int)PumpHoaEnum.Hand;
                             _app._CommManager.SendHOA = true;
                         }
                     }
@@ -116,7 +116,7 @@ namespace EzConnectMobileForms
 
                 case "Auto":
                     // Send auto mode to the pump
-                    _app._CommManager.Pump1HOAToWrite = 2;
+                    _app._CommManager.Pump1HOAToWrite = (int)PumpHoaEnum.Auto;
                     _app._CommManager.SendHOA = true;
 
                     break;
@@ -171,7 +171,7 @@ namespace EzConnectMobileForms
             {
                 case "Off":
                     // Send off mode to the pump
-                    _app._CommManager.Pump2HOAToWrite = 0;
+                    _app._CommManager.Pump2HOAToWrite = (int)PumpHoaEnum.Off;
                     // The HOA value is set before the flag, as in the pump 1 handler. This shares
                     // the same SendHOA flag as pump 1.
                     _app._CommManager.SendHOA = true;
@@ -185,7 +185,7 @@ namespace EzConnectMobileForms
                         if (await _currentPage.DisplayAlert("Hand HOA State", "Are you sure you want to turn the pump on continuously?", "Yes", "No"))
                         {
                             // Send hand mode to the pump
-                            _app._CommManager.Pump2HOAToWrite = 1;
+                            _app._CommManager.Pump2HOAToWrite = (int)PumpHoaEnum.Hand;
                             _app._CommManager.SendHOA = true;
                         }
                     }
@@ -193,7 +193,7 @@ namespace EzConnectMobileForms
 
                 case "Auto":
                     // Send auto mode to the pump
-                    _app._CommManager.Pump2HOAToWrite = 2;
+                    _app._CommManager.Pump2HOAToWrite = (int)PumpHoaEnum.Auto;
                     _app._CommManager.SendHOA = true;
 
                     break;
