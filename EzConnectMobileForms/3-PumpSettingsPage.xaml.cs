@@ -236,11 +236,11 @@ namespace EzConnectMobileForms
 				// Any result other than the listed options, including Cancel or a dismissed sheet,
 				// leaves the setting untouched.
 				if (who == "Demand Dose") {
-						EzConnectStatus.Instance.PumpSettings [0].Value = PumpingOperationEnum.Demand;
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.DosingMode].Value = PumpingOperationEnum.Demand;
 						buttonPumpingOperation.Text = "Demand Dose";
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				} else if (who == "Timed Dose") {
-						EzConnectStatus.Instance.PumpSettings [0].Value = PumpingOperationEnum.Timed;
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.DosingMode].Value = PumpingOperationEnum.Timed;
 						buttonPumpingOperation.Text = "Timed Dose";
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				}
@@ -261,11 +261,11 @@ namespace EzConnectMobileForms
 				// Slot 1 holds the configuration. RefreshSettings hides the sequence row when it
 				// is Simplex.
 				if (who == "Simplex") {
-						EzConnectStatus.Instance.PumpSettings [1].Value = PumpConfigurationEnum.Simplex;
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpConfig].Value = PumpConfigurationEnum.Simplex;
 						buttonPumpConfiguration.Text = "Simplex";
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				} else if (who == "Duplex") {
-						EzConnectStatus.Instance.PumpSettings [1].Value = PumpConfigurationEnum.Duplex;
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpConfig].Value = PumpConfigurationEnum.Duplex;
 						buttonPumpConfiguration.Text = "Duplex";
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				}
@@ -299,7 +299,7 @@ namespace EzConnectMobileForms
 
 				// A direction that matches the stored one does nothing. Only a real change calls
 				// PumpDirectionChanged, moves to page 4 and flags the settings for applying.
-				if ((PumpingDirectionEnum)EzConnectStatus.Instance.PumpSettings [2].Value != direction) {
+				if ((PumpingDirectionEnum)EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpDirection].Value != direction) {
 						EzConnectStatus.Instance.PumpDirectionChanged (direction);
 						_app.SwitchToPage4 ();
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
@@ -320,15 +320,15 @@ namespace EzConnectMobileForms
 			
 				// Slot 3 holds the sequence. Any other result changes nothing.
 				if (who == "Alternate") {
-						EzConnectStatus.Instance.PumpSettings [3].Value = PumpSequenceEnum.Alternate;
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpSequence].Value = PumpSequenceEnum.Alternate;
 						buttonPumpingSequence.Text = "Alternate";
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				} else if (who == "2-1") {
-						EzConnectStatus.Instance.PumpSettings [3].Value = PumpSequenceEnum.TwoAndOne;
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpSequence].Value = PumpSequenceEnum.TwoAndOne;
 						buttonPumpingSequence.Text = "2-1";
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				} else if (who == "1-2") {
-						EzConnectStatus.Instance.PumpSettings [3].Value = PumpSequenceEnum.OneAndTwo;
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpSequence].Value = PumpSequenceEnum.OneAndTwo;
 						buttonPumpingSequence.Text = "1-2";
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				}
@@ -589,14 +589,14 @@ namespace EzConnectMobileForms
 		{
 				// Slots 0 to 3 hold operation, configuration, direction and sequence. Slots 4 to 7
 				// hold the four timed intervals.
-				buttonPumpingOperation.Text = EzConnectStatus.Instance.PumpSettings [0].StringValue;
-				buttonPumpConfiguration.Text = EzConnectStatus.Instance.PumpSettings [1].StringValue;
-				buttonPumpingDirection.Text = EzConnectStatus.Instance.PumpSettings [2].StringValue;
-				buttonPumpingSequence.Text = EzConnectStatus.Instance.PumpSettings [3].StringValue;
+				buttonPumpingOperation.Text = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.DosingMode].StringValue;
+				buttonPumpConfiguration.Text = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpConfig].StringValue;
+				buttonPumpingDirection.Text = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpDirection].StringValue;
+				buttonPumpingSequence.Text = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.PumpSequence].StringValue;
 
 				// hh:mm:ss
 				// TimedDoseOnInterval
-				string[] hms = EzConnectStatus.Instance.PumpSettings [4].StringValue.Split (new Char [] { ':' });
+				string[] hms = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.TimeDoseOnTime].StringValue.Split (new Char [] { ':' });
 
 				// hh -> picker, note that formated 01, but index is 1
 				pickerTimedDoseOnIntervalHours.SelectedIndex = int.Parse (hms [0]);
@@ -606,7 +606,7 @@ namespace EzConnectMobileForms
 				pickerTimedDoseOnIntervalSeconds.SelectedIndex = int.Parse (hms [2]);
 
 				// TimedDoseOffInterval
-				hms = EzConnectStatus.Instance.PumpSettings [5].StringValue.Split (new Char [] { ':' });
+				hms = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.TimeDoseOffTime].StringValue.Split (new Char [] { ':' });
 				// hh
 				pickerTimedDoseOffIntervalHours.SelectedIndex = int.Parse (hms [0]);
 				// mm
@@ -615,7 +615,7 @@ namespace EzConnectMobileForms
 				pickerTimedDoseOffIntervalSeconds.SelectedIndex = int.Parse (hms [2]);
 
 				// TimedDoseOverrideOnInterval
-				hms = EzConnectStatus.Instance.PumpSettings [6].StringValue.Split (new Char [] { ':' });
+				hms = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.OverrideTDOnTime].StringValue.Split (new Char [] { ':' });
 				// hh
 				pickerTimedDoseOverrideOnIntervalHours.SelectedIndex = int.Parse (hms [0]);
 				// mm
@@ -624,7 +624,7 @@ namespace EzConnectMobileForms
 				pickerTimedDoseOverrideOnIntervalSeconds.SelectedIndex = int.Parse (hms [2]);
 
 				// TimedDoseOverrideOffInterval
-				hms = EzConnectStatus.Instance.PumpSettings [7].StringValue.Split (new Char [] { ':' });
+				hms = EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.OverrideTDOffTime].StringValue.Split (new Char [] { ':' });
 				// hh
 				pickerTimedDoseOverrideOffIntervalHours.SelectedIndex = int.Parse (hms [0]);
 				// mm
@@ -715,8 +715,8 @@ namespace EzConnectMobileForms
 
 				// Applying is flagged only when the formatted text differs from the stored value,
 				// so leaving a picker without changing it does not raise the warning.
-				if (stringValue != EzConnectStatus.Instance.PumpSettings [4].StringValue) {
-						EzConnectStatus.Instance.PumpSettings [4].Value = stringValue;
+				if (stringValue != EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.TimeDoseOnTime].StringValue) {
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.TimeDoseOnTime].Value = stringValue;
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				}
 		}
@@ -742,8 +742,8 @@ namespace EzConnectMobileForms
 				// this calls doFormatSecondsToText returns string value
 				string stringValue = _app._CommManager.doFormatSecondsToText (nItem);
 
-				if (stringValue != EzConnectStatus.Instance.PumpSettings [5].StringValue) {
-						EzConnectStatus.Instance.PumpSettings [5].Value = stringValue;
+				if (stringValue != EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.TimeDoseOffTime].StringValue) {
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.TimeDoseOffTime].Value = stringValue;
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				}
 		}
@@ -768,8 +768,8 @@ namespace EzConnectMobileForms
 				// this calls doFormatSecondsToText returns string value
 				string stringValue = _app._CommManager.doFormatSecondsToText (nItem);
 
-				if (stringValue != EzConnectStatus.Instance.PumpSettings [6].StringValue) {
-						EzConnectStatus.Instance.PumpSettings [6].Value = stringValue;
+				if (stringValue != EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.OverrideTDOnTime].StringValue) {
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.OverrideTDOnTime].Value = stringValue;
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				}
 		}
@@ -794,8 +794,8 @@ namespace EzConnectMobileForms
 				// this calls doFormatSecondsToText returns string value
 				string stringValue = _app._CommManager.doFormatSecondsToText (nItem);
 
-				if (stringValue != EzConnectStatus.Instance.PumpSettings [7].StringValue) {
-						EzConnectStatus.Instance.PumpSettings [7].Value = stringValue;
+				if (stringValue != EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.OverrideTDOffTime].StringValue) {
+						EzConnectStatus.Instance.PumpSettings [(int)PumpSettingsEnum.OverrideTDOffTime].Value = stringValue;
 						EzConnectStatus.Instance.OnNeedToApplySettings (true);
 				}
 		}

@@ -179,24 +179,24 @@ namespace EzConnectMobileForms
             {
                 // The old units are saved before the value is overwritten, because RefreshUnits
                 // needs both the old and the new units to convert the stored setpoints.
-                previousUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value;
-                EzConnectStatus.Instance.CLevelSettings[0].Value = UnitsOfMeasureEnum.Inches;
+                previousUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value = UnitsOfMeasureEnum.Inches;
                 buttonLevelUnits.Text = "Inches";
                 RefreshUnits();
                 EzConnectStatus.Instance.OnNeedToApplySettings(true);
             }
             else if (action == "Centimeters")
             {
-                previousUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value;
-                EzConnectStatus.Instance.CLevelSettings[0].Value = UnitsOfMeasureEnum.Centimeters;
+                previousUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value = UnitsOfMeasureEnum.Centimeters;
                 buttonLevelUnits.Text = "Centimeters";
                 RefreshUnits();
                 EzConnectStatus.Instance.OnNeedToApplySettings(true);
             }
             else if (action == "Tenths of Inches")
             {
-                previousUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value;
-                EzConnectStatus.Instance.CLevelSettings[0].Value = UnitsOfMeasureEnum.TenthsOfInches;
+                previousUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value = UnitsOfMeasureEnum.TenthsOfInches;
                 buttonLevelUnits.Text = "Tenths of Inches";
                 RefreshUnits();
                 EzConnectStatus.Instance.OnNeedToApplySettings(true);
@@ -209,8 +209,8 @@ namespace EzConnectMobileForms
             // The transducer choices are 40 and 100 inches, shown in the current units. The
             // selection is matched on this converted text, so the converted strings must stay
             // identical to the choices offered.
-            EnumHelper.ConvertUnits(ref Range40,UnitsOfMeasureEnum.Inches, (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value);
-            EnumHelper.ConvertUnits(ref Range100, UnitsOfMeasureEnum.Inches, (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value);
+            EnumHelper.ConvertUnits(ref Range40,UnitsOfMeasureEnum.Inches, (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value);
+            EnumHelper.ConvertUnits(ref Range100, UnitsOfMeasureEnum.Inches, (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value);
 
             string cancelButton = null;
             if (Device.Idiom == TargetIdiom.Tablet)
@@ -223,13 +223,13 @@ namespace EzConnectMobileForms
             // apply user selection
             if ( action == Range40)
             {
-                EzConnectStatus.Instance.CLevelSettings[1].Value = LevelTransmitterEnum.LT_40;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.LevelTransmitter_MaxLevel].Value = LevelTransmitterEnum.LT_40;
                 buttonLevelTransducerRange.Text = Range40; 
                 EzConnectStatus.Instance.OnNeedToApplySettings(true);
             }
             else if (action == Range100)
             {
-                EzConnectStatus.Instance.CLevelSettings[1].Value = LevelTransmitterEnum.LT_100;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.LevelTransmitter_MaxLevel].Value = LevelTransmitterEnum.LT_100;
                 buttonLevelTransducerRange.Text = Range100;
                 EzConnectStatus.Instance.OnNeedToApplySettings(true);
             }
@@ -248,7 +248,7 @@ namespace EzConnectMobileForms
             // If the text does not parse, TryParse leaves value at 0, and that 0 is stored. Any
             // clamping is left to RefreshSettings, which runs when the apply-needed event fires.
             Double.TryParse(entryGaugeRange.Text, out value);
-            EzConnectStatus.Instance.CLevelSettings[2].Value = value;
+            EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.Gauge_OpRange].Value = value;
 
             EzConnectStatus.Instance.OnNeedToApplySettings(true);
         }
@@ -264,7 +264,7 @@ namespace EzConnectMobileForms
 
             double value = 0.0;
             Double.TryParse(entryAlarmSetpoint.Text, out value);
-            EzConnectStatus.Instance.CLevelSettings[3].Value = value;
+            EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.AlarmLevel].Value = value;
 
             EzConnectStatus.Instance.OnNeedToApplySettings(true);
         }
@@ -280,10 +280,10 @@ namespace EzConnectMobileForms
 
             double value = 0.0;
             Double.TryParse(entryOverrideSetpoint.Text, out value);
-            EzConnectStatus.Instance.CLevelSettings[4].Value = value;
+            EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = value;
 
             // This marks the override as just edited, so the next refresh applies its lower bound.
-            OverStartStopChanged = 4;
+            OverStartStopChanged = (int)LevelSettingsEnum.OverrideLevel;
             EzConnectStatus.Instance.OnNeedToApplySettings(true);
         }
         void OnStartSetpointFocused(object sender, EventArgs e)
@@ -299,8 +299,8 @@ namespace EzConnectMobileForms
             double value = 0.0;
             Double.TryParse(entryStartSetpoint.Text, out value);
 
-            EzConnectStatus.Instance.CLevelSettings[5].Value = value;
-            OverStartStopChanged = 5;
+            EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = value;
+            OverStartStopChanged = (int)LevelSettingsEnum.StartLevel;
             EzConnectStatus.Instance.OnNeedToApplySettings(true);
         }
         void OnStopSetpointFocused(object sender, EventArgs e)
@@ -316,8 +316,8 @@ namespace EzConnectMobileForms
             double value = 0.0;
             Double.TryParse(entryStopSetpoint.Text, out value);
 
-            EzConnectStatus.Instance.CLevelSettings[6].Value = value;
-            OverStartStopChanged = 6;
+            EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = value;
+            OverStartStopChanged = (int)LevelSettingsEnum.StopLevel;
             EzConnectStatus.Instance.OnNeedToApplySettings(true);
         }
         private void EnableButtonsEntries(bool Enabled)
@@ -341,7 +341,7 @@ namespace EzConnectMobileForms
         {
             // Tenths of inches shows one decimal place in the range labels. The other units are
             // shown as whole numbers.
-            UnitsOfMeasureEnum currentUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value;
+            UnitsOfMeasureEnum currentUnits = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value;
             string format = "F0";
             if (currentUnits == UnitsOfMeasureEnum.TenthsOfInches)
             {
@@ -350,42 +350,42 @@ namespace EzConnectMobileForms
             // bPumpingUp is true for every direction except Up. It picks which ordering chain is
             // enforced below.
             bool bPumpingUp = true;
-            if((PumpingDirectionEnum)EzConnectStatus.Instance.PumpSettings[2].Value == PumpingDirectionEnum.Up)
+            if((PumpingDirectionEnum)EzConnectStatus.Instance.PumpSettings[(int)PumpSettingsEnum.PumpDirection].Value == PumpingDirectionEnum.Up)
             {
                 bPumpingUp = false;
             }
 
             // update controls with new settings data
-            string MaxRange = EnumHelper.ParseLevelTransmitterStringFromEnum((LevelTransmitterEnum)EzConnectStatus.Instance.CLevelSettings[1].Value, currentUnits);
+            string MaxRange = EnumHelper.ParseLevelTransmitterStringFromEnum((LevelTransmitterEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.LevelTransmitter_MaxLevel].Value, currentUnits);
             // MaxRange comes back as text already in the current units, so it is parsed here and
             // used both as the numeric upper bound and as the text on the transducer button.
             double numMaxRange = Double.Parse(MaxRange);
             // These locals start as the stored override, start and stop values. Each clamp below
             // overwrites them, so later clamps and the range labels use the adjusted numbers, not
             // the stale ones.
-            double alarm = Double.Parse(EzConnectStatus.Instance.CLevelSettings[4].StringValue);
-            double lag = Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue);
-            double lead = Double.Parse(EzConnectStatus.Instance.CLevelSettings[6].StringValue);
+            double alarm = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue);
+            double lag = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue);
+            double lead = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue);
 
             // The minimum alarm is fixed at 3 inches and converted into the current units, so the
             // lower bound tracks the unit selection.
             string MinAlarm = "3";
-            EnumHelper.ConvertUnits(ref MinAlarm, UnitsOfMeasureEnum.Inches, (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value);
+            EnumHelper.ConvertUnits(ref MinAlarm, UnitsOfMeasureEnum.Inches, (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value);
             double numMinAlarm = Double.Parse(MinAlarm);
             /* Max Range */
-            if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[2].StringValue) > numMaxRange)
+            if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.Gauge_OpRange].StringValue) > numMaxRange)
             {
-                EzConnectStatus.Instance.CLevelSettings[2].Value = numMaxRange;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.Gauge_OpRange].Value = numMaxRange;
             }
 
             /* For Alarm */
-            if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[3].StringValue) < numMinAlarm)
+            if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.AlarmLevel].StringValue) < numMinAlarm)
             {
-                EzConnectStatus.Instance.CLevelSettings[3].Value = numMinAlarm;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.AlarmLevel].Value = numMinAlarm;
             }
-            else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[3].StringValue) > numMaxRange)
+            else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.AlarmLevel].StringValue) > numMaxRange)
             {
-                EzConnectStatus.Instance.CLevelSettings[3].Value = numMaxRange;
+                EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.AlarmLevel].Value = numMaxRange;
             }
             // The setpoints are chained with a one-unit gap, and the chain's order depends on
             // bPumpingUp. When it is true, stop sits below start and start sits below override, so
@@ -394,67 +394,67 @@ namespace EzConnectMobileForms
             if (bPumpingUp == true)
             {
                 /* Lag Setpoint */
-                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[4].StringValue) < (lag + 1) && OverStartStopChanged == 4)
+                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) < (lag + 1) && OverStartStopChanged == (int)LevelSettingsEnum.OverrideLevel)
                 {
-                    EzConnectStatus.Instance.CLevelSettings[4].Value = lag + 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = lag + 1;
                     alarm = lag + 1;
                 }
-                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[4].StringValue) > (numMaxRange - 1))
+                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) > (numMaxRange - 1))
                 {
-                    EzConnectStatus.Instance.CLevelSettings[4].Value = numMaxRange - 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = numMaxRange - 1;
                     alarm = numMaxRange - 1;
                 }
 
                 /* Lead Setpoint */
                 if(EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) == " ")
                 {
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) < (lead + 1) && OverStartStopChanged == 5)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (lead + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = lead + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = lead + 1;
                         lag = lead + 1;
                     }
-                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) > (numMaxRange - 1))
+                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (numMaxRange - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = numMaxRange - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = numMaxRange - 1;
                         lag = numMaxRange - 1;
                     }
                 }
                 else
                 {
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) < (lead + 1) && OverStartStopChanged == 5)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (lead + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = lead + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = lead + 1;
                         lag = lead + 1;
                     }
-                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) > (alarm - 1))
+                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (alarm - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = alarm - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = alarm - 1;
                         lag = alarm - 1;
                     }
                 }
                     /* Stop Setpoint */
-                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[6].StringValue) < numMinAlarm && OverStartStopChanged == 6)
+                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) < numMinAlarm && OverStartStopChanged == (int)LevelSettingsEnum.StopLevel)
                 {
-                        EzConnectStatus.Instance.CLevelSettings[6].Value = numMinAlarm;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = numMinAlarm;
                         lead = numMinAlarm;
                 }
-                else if(Double.Parse(EzConnectStatus.Instance.CLevelSettings[6].StringValue) > (lag - 1))
+                else if(Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) > (lag - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[6].Value = lag - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = lag - 1;
                         lead = lag - 1;
                     }
             }
             else
             {
                 /* Stop Setpoint */
-                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[6].StringValue) < (lag + 1) && OverStartStopChanged == 6)
+                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) < (lag + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StopLevel)
                 {
-                    EzConnectStatus.Instance.CLevelSettings[6].Value = lag + 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = lag + 1;
                     lead = lag + 1;
                 }
-                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[6].StringValue) > (numMaxRange - 1))
+                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) > (numMaxRange - 1))
                 {
-                    EzConnectStatus.Instance.CLevelSettings[6].Value = numMaxRange - 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = numMaxRange - 1;
                     lead = numMaxRange - 1;
                 }
 
@@ -464,57 +464,57 @@ namespace EzConnectMobileForms
                     // Here the start floor is one unit above the override value held in alarm. Its
                     // ceiling is one unit below stop, or the range when the override is not in
                     // use.
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) < (alarm + 1) && OverStartStopChanged == 5)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (alarm + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = alarm + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = alarm + 1;
                         lag = alarm + 1;
                     }
-                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) > (numMaxRange - 1))
+                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (numMaxRange - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = numMaxRange - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = numMaxRange - 1;
                         lag = numMaxRange - 1;
                     }
                 }
                 else
                 {
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) < (alarm + 1) && OverStartStopChanged == 5)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (alarm + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = alarm + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = alarm + 1;
                         lag = alarm + 1;
                     }
-                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[5].StringValue) > (lead - 1))
+                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (lead - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[5].Value = lead - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = lead - 1;
                         lag = lead - 1;
                     }
                 }
                 /* Lag Setpoint */
-                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[4].StringValue) < numMinAlarm && OverStartStopChanged == 4)
+                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) < numMinAlarm && OverStartStopChanged == (int)LevelSettingsEnum.OverrideLevel)
                 {
-                    EzConnectStatus.Instance.CLevelSettings[4].Value = numMinAlarm;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = numMinAlarm;
                     alarm = numMinAlarm;
                 }
-                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[4].StringValue) > (lag - 1))
+                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) > (lag - 1))
                 {
-                    EzConnectStatus.Instance.CLevelSettings[4].Value = lag - 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = lag - 1;
                     alarm = lag - 1;
                 }
             }
 
             // set units and transducer range button text
-            buttonLevelUnits.Text = EzConnectStatus.Instance.CLevelSettings[0].StringValue;
+            buttonLevelUnits.Text = EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].StringValue;
              buttonLevelTransducerRange.Text = MaxRange;
 
             // set gauge range entry box text
-            entryGaugeRange.Text = EzConnectStatus.Instance.CLevelSettings[2].StringValue;
+            entryGaugeRange.Text = EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.Gauge_OpRange].StringValue;
 
             // set alarm level 
-            entryAlarmSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[3].StringValue;
+            entryAlarmSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.AlarmLevel].StringValue;
 
             // set lead, lag, stop levels
-            entryOverrideSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[4].StringValue;
-            entryStartSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[5].StringValue;
-            entryStopSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[6].StringValue;
+            entryOverrideSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue;
+            entryStartSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue;
+            entryStopSetpoint.Text = EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue;
         
             // set ranges for labels
 
@@ -589,12 +589,12 @@ namespace EzConnectMobileForms
             // previousUnits is updated here so that a second unit change converts from the units
             // just applied, not from the ones before them.
             old = this.previousUnits;
-            latest = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value;
+            latest = (UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value;
             this.previousUnits = latest;
             // Indices 2 to 6 are the gauge range, alarm, override, start and stop. They are
             // converted from the last units to the new ones so each one keeps its physical level.
             // Index 1, the transducer range, is stored as an enum, so it does not need converting.
-            for (int i = 2; i <= 6; i++)
+            for (int i = (int)LevelSettingsEnum.Gauge_OpRange; i <= (int)LevelSettingsEnum.StopLevel; i++)
             {
                 string temp = EzConnectStatus.Instance.CLevelSettings[i].StringValue;
                 EnumHelper.ConvertUnits(ref temp, old, latest);

@@ -157,23 +157,23 @@ namespace EzConnectMobileForms
                     {
                         // Default levels are given in inches and converted to the sensor units
                         // held at index 0. So the units setting must be added before this runs.
-                        UnitsOfMeasureEnum units = (UnitsOfMeasureEnum)_cLevelSettings[0].Value;
+                        UnitsOfMeasureEnum units = (UnitsOfMeasureEnum)_cLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value;
                         // Pumping down gives stop 12, start 18, alarm 22 and override 24 inches,
                         // so the pump starts as the level rises. Pumping up reverses the order:
                         // stop 18, start 12, alarm 8 and override 6.
                         if ( _direction == PumpingDirectionEnum.Down)
                         {
-                            _cLevelSettings[6].Value = EnumHelper.ConvertToUnitsFromInches(12, units);
-                            _cLevelSettings[5].Value = EnumHelper.ConvertToUnitsFromInches(18, units);
-                            _cLevelSettings[4].Value = EnumHelper.ConvertToUnitsFromInches(24, units);
-                            _cLevelSettings[3].Value = EnumHelper.ConvertToUnitsFromInches(22, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = EnumHelper.ConvertToUnitsFromInches(12, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = EnumHelper.ConvertToUnitsFromInches(18, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = EnumHelper.ConvertToUnitsFromInches(24, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.AlarmLevel].Value = EnumHelper.ConvertToUnitsFromInches(22, units);
                         }
                         else
                         {
-                            _cLevelSettings[6].Value = EnumHelper.ConvertToUnitsFromInches(18, units);
-                            _cLevelSettings[5].Value = EnumHelper.ConvertToUnitsFromInches(12, units);
-                            _cLevelSettings[4].Value = EnumHelper.ConvertToUnitsFromInches(6, units);
-                            _cLevelSettings[3].Value = EnumHelper.ConvertToUnitsFromInches(8, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = EnumHelper.ConvertToUnitsFromInches(18, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = EnumHelper.ConvertToUnitsFromInches(12, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = EnumHelper.ConvertToUnitsFromInches(6, units);
+                            _cLevelSettings[(int)LevelSettingsEnum.AlarmLevel].Value = EnumHelper.ConvertToUnitsFromInches(8, units);
                         }
                         _directionChanged--;
                     }
@@ -211,18 +211,18 @@ namespace EzConnectMobileForms
                         // A direction change resets the pump to demand, duplex and alternating.
                         // All four timers become "00:02:00", in place of the 5/2/10/5 second
                         // master defaults.
-                        _pumpSettings[0].Value = PumpingOperationEnum.Demand;
-                        _pumpSettings[1].Value = PumpConfigurationEnum.Duplex;
-                        _pumpSettings[3].Value = PumpSequenceEnum.Alternate;
+                        _pumpSettings[(int)PumpSettingsEnum.DosingMode].Value = PumpingOperationEnum.Demand;
+                        _pumpSettings[(int)PumpSettingsEnum.PumpConfig].Value = PumpConfigurationEnum.Duplex;
+                        _pumpSettings[(int)PumpSettingsEnum.PumpSequence].Value = PumpSequenceEnum.Alternate;
 
-                        _pumpSettings[4].Value = "00:02:00";
-                        _pumpSettings[5].Value = "00:02:00";
-                        _pumpSettings[6].Value = "00:02:00";
-                        _pumpSettings[7].Value = "00:02:00";
+                        _pumpSettings[(int)PumpSettingsEnum.TimeDoseOnTime].Value = "00:02:00";
+                        _pumpSettings[(int)PumpSettingsEnum.TimeDoseOffTime].Value = "00:02:00";
+                        _pumpSettings[(int)PumpSettingsEnum.OverrideTDOnTime].Value = "00:02:00";
+                        _pumpSettings[(int)PumpSettingsEnum.OverrideTDOffTime].Value = "00:02:00";
 
                         // Stores the new direction in the group as well, so the group holds the
                         // same direction as the Direction property.
-                        _pumpSettings[2].Value = _direction;
+                        _pumpSettings[(int)PumpSettingsEnum.PumpDirection].Value = _direction;
 
                         _directionChanged--;
                     }
@@ -242,7 +242,7 @@ namespace EzConnectMobileForms
             {
                 // Reading this may rebuild PumpSettings and so use up one count of
                 // _directionChanged. Value must hold a PumpingOperationEnum for the cast to work.
-                return ((PumpingOperationEnum)_instance.PumpSettings[0].Value == PumpingOperationEnum.Demand);
+                return ((PumpingOperationEnum)_instance.PumpSettings[(int)PumpSettingsEnum.DosingMode].Value == PumpingOperationEnum.Demand);
             }
 
 
@@ -253,7 +253,7 @@ namespace EzConnectMobileForms
             get
             {
 
-                return ((PumpConfigurationEnum)_instance.PumpSettings[1].Value == PumpConfigurationEnum.Simplex);
+                return ((PumpConfigurationEnum)_instance.PumpSettings[(int)PumpSettingsEnum.PumpConfig].Value == PumpConfigurationEnum.Simplex);
             }
         }
 

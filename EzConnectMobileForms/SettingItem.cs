@@ -139,7 +139,7 @@ namespace EzConnectMobileForms
 								// Decimal display comes from the global first level setting, not
 								// from this item's Units. This assumes element 0 holds a
 								// UnitsOfMeasureEnum.
-								if ((UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[0].Value == UnitsOfMeasureEnum.TenthsOfInches)
+								if ((UnitsOfMeasureEnum)EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.SensorUnits].Value == UnitsOfMeasureEnum.TenthsOfInches)
 								{
 									return Convert.ToDouble(this.Value).ToString("F1");
 								}

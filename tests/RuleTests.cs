@@ -46,7 +46,7 @@ namespace EzConnectMobile.Tests
             Assert.Equal(new object[] { PumpingOperationEnum.Demand, PumpConfigurationEnum.Duplex, PumpingDirectionEnum.Up, PumpSequenceEnum.Alternate, "00:02:00" },
                 status.PumpSettings.Take(5).Select(s => s.Value));
             Assert.Equal(new[] { "Stop", "Lead", "Lag", "Alarm" }, Labels(status));
-            status.PumpSettings[1].Value = PumpConfigurationEnum.Simplex;
+            status.PumpSettings[(int)PumpSettingsEnum.PumpConfig].Value = PumpConfigurationEnum.Simplex;
             Assert.Equal(new[] { "Stop", "Start", " ", "Alarm" }, Labels(status));
             Assert.Null(status.GetModifiedLabel(SettingIdEnum.OpRange));
 
