@@ -347,12 +347,12 @@ namespace EzConnectMobileForms
             {
                 format = "F1";
             }
-            // bPumpingUp is true for every direction except Up. It picks which ordering chain is
+            // bPumpingDown is true for every direction except Up. It picks which ordering chain is
             // enforced below.
-            bool bPumpingUp = true;
+            bool bPumpingDown = true;
             if((PumpingDirectionEnum)EzConnectStatus.Instance.PumpSettings[(int)PumpSettingsEnum.PumpDirection].Value == PumpingDirectionEnum.Up)
             {
-                bPumpingUp = false;
+                bPumpingDown = false;
             }
 
             // update controls with new settings data
@@ -363,9 +363,9 @@ namespace EzConnectMobileForms
             // These locals start as the stored override, start and stop values. Each clamp below
             // overwrites them, so later clamps and the range labels use the adjusted numbers, not
             // the stale ones.
-            double alarm = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue);
-            double lag = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue);
-            double lead = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue);
+            double overrideLevel = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue);
+            double startLevel = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue);
+            double stopLevel = Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue);
 
             // The minimum alarm is fixed at 3 inches and converted into the current units, so the
             // lower bound tracks the unit selection.
@@ -388,116 +388,116 @@ namespace EzConnectMobileForms
                 EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.AlarmLevel].Value = numMaxRange;
             }
             // The setpoints are chained with a one-unit gap, and the chain's order depends on
-            // bPumpingUp. When it is true, stop sits below start and start sits below override, so
+            // bPumpingDown. When it is true, stop sits below start and start sits below override, so
             // the clamps run from override down to stop. Each step reads the locals that the step
             // before it already fixed.
-            if (bPumpingUp == true)
+            if (bPumpingDown == true)
             {
                 /* Lag Setpoint */
-                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) < (lag + 1) && OverStartStopChanged == (int)LevelSettingsEnum.OverrideLevel)
+                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) < (startLevel + 1) && OverStartStopChanged == (int)LevelSettingsEnum.OverrideLevel)
                 {
-                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = lag + 1;
-                    alarm = lag + 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = startLevel + 1;
+                    overrideLevel = startLevel + 1;
                 }
                 else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) > (numMaxRange - 1))
                 {
                     EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = numMaxRange - 1;
-                    alarm = numMaxRange - 1;
+                    overrideLevel = numMaxRange - 1;
                 }
 
                 /* Lead Setpoint */
                 if(EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) == " ")
                 {
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (lead + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (stopLevel + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = lead + 1;
-                        lag = lead + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = stopLevel + 1;
+                        startLevel = stopLevel + 1;
                     }
                     else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (numMaxRange - 1))
                     {
                         EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = numMaxRange - 1;
-                        lag = numMaxRange - 1;
+                        startLevel = numMaxRange - 1;
                     }
                 }
                 else
                 {
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (lead + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (stopLevel + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = lead + 1;
-                        lag = lead + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = stopLevel + 1;
+                        startLevel = stopLevel + 1;
                     }
-                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (alarm - 1))
+                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (overrideLevel - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = alarm - 1;
-                        lag = alarm - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = overrideLevel - 1;
+                        startLevel = overrideLevel - 1;
                     }
                 }
                     /* Stop Setpoint */
                 if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) < numMinAlarm && OverStartStopChanged == (int)LevelSettingsEnum.StopLevel)
                 {
                         EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = numMinAlarm;
-                        lead = numMinAlarm;
+                        stopLevel = numMinAlarm;
                 }
-                else if(Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) > (lag - 1))
+                else if(Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) > (startLevel - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = lag - 1;
-                        lead = lag - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = startLevel - 1;
+                        stopLevel = startLevel - 1;
                     }
             }
             else
             {
                 /* Stop Setpoint */
-                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) < (lag + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StopLevel)
+                if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) < (startLevel + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StopLevel)
                 {
-                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = lag + 1;
-                    lead = lag + 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = startLevel + 1;
+                    stopLevel = startLevel + 1;
                 }
                 else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].StringValue) > (numMaxRange - 1))
                 {
                     EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StopLevel].Value = numMaxRange - 1;
-                    lead = numMaxRange - 1;
+                    stopLevel = numMaxRange - 1;
                 }
 
                 /* Lead Setpoint */
                 if (EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) == " ")
                 {
-                    // Here the start floor is one unit above the override value held in alarm. Its
+                    // Here the start floor is one unit above overrideLevel. Its
                     // ceiling is one unit below stop, or the range when the override is not in
                     // use.
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (alarm + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (overrideLevel + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = alarm + 1;
-                        lag = alarm + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = overrideLevel + 1;
+                        startLevel = overrideLevel + 1;
                     }
                     else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (numMaxRange - 1))
                     {
                         EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = numMaxRange - 1;
-                        lag = numMaxRange - 1;
+                        startLevel = numMaxRange - 1;
                     }
                 }
                 else
                 {
-                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (alarm + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
+                    if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) < (overrideLevel + 1) && OverStartStopChanged == (int)LevelSettingsEnum.StartLevel)
                     {
-                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = alarm + 1;
-                        lag = alarm + 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = overrideLevel + 1;
+                        startLevel = overrideLevel + 1;
                     }
-                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (lead - 1))
+                    else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].StringValue) > (stopLevel - 1))
                     {
-                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = lead - 1;
-                        lag = lead - 1;
+                        EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.StartLevel].Value = stopLevel - 1;
+                        startLevel = stopLevel - 1;
                     }
                 }
                 /* Lag Setpoint */
                 if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) < numMinAlarm && OverStartStopChanged == (int)LevelSettingsEnum.OverrideLevel)
                 {
                     EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = numMinAlarm;
-                    alarm = numMinAlarm;
+                    overrideLevel = numMinAlarm;
                 }
-                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) > (lag - 1))
+                else if (Double.Parse(EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].StringValue) > (startLevel - 1))
                 {
-                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = lag - 1;
-                    alarm = lag - 1;
+                    EzConnectStatus.Instance.CLevelSettings[(int)LevelSettingsEnum.OverrideLevel].Value = startLevel - 1;
+                    overrideLevel = startLevel - 1;
                 }
             }
 
@@ -524,30 +524,30 @@ namespace EzConnectMobileForms
             // that is valid right now. For example, with start 20, stop 10 and range 40, override
             // reads "21-39" and start reads "11-" followed by one below the override.
             labelAlarmSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.AlarmLevel) + " Setpoint (" + numMinAlarm.ToString(format) + "-" + numMaxRange.ToString(format) + ")";
-             if(bPumpingUp == true)
+             if(bPumpingDown == true)
             {
-                labelOverrideSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) + " Setpoint (" + (lag + 1).ToString(format) + "-" + (numMaxRange - 1).ToString(format) + ")";
-                labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (lead + 1).ToString(format) + "-" + (alarm - 1).ToString(format) + ")";
-                labelStopSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StopLevel) + " Setpoint (" + numMinAlarm.ToString(format) + "-" + (lag - 1).ToString(format) + ")";
+                labelOverrideSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) + " Setpoint (" + (startLevel + 1).ToString(format) + "-" + (numMaxRange - 1).ToString(format) + ")";
+                labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (stopLevel + 1).ToString(format) + "-" + (overrideLevel - 1).ToString(format) + ")";
+                labelStopSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StopLevel) + " Setpoint (" + numMinAlarm.ToString(format) + "-" + (startLevel - 1).ToString(format) + ")";
 
             }
             else
             {
-                labelOverrideSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) + " Setpoint (" + (numMinAlarm).ToString(format) + "-" + (lag - 1).ToString(format) + ")";
-                labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (alarm + 1).ToString(format) + "-" + (lead - 1).ToString(format) + ")";
-                labelStopSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StopLevel) + " Setpoint (" + (lag + 1).ToString(format)  + "-" + (numMaxRange - 1).ToString(format) + ")";
+                labelOverrideSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) + " Setpoint (" + (numMinAlarm).ToString(format) + "-" + (startLevel - 1).ToString(format) + ")";
+                labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (overrideLevel + 1).ToString(format) + "-" + (stopLevel - 1).ToString(format) + ")";
+                labelStopSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StopLevel) + " Setpoint (" + (startLevel + 1).ToString(format)  + "-" + (numMaxRange - 1).ToString(format) + ")";
             }
             // With the override unused, the start label's ceiling is widened to range minus one,
             // to match the start clamp above, and the override row is hidden.
             if(EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.OverrideLevel) == " ")
             {
-                if(bPumpingUp == true)
+                if(bPumpingDown == true)
                 {
-                    labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (lead + 1).ToString(format) + "-" + (numMaxRange - 1).ToString(format) + ")";
+                    labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (stopLevel + 1).ToString(format) + "-" + (numMaxRange - 1).ToString(format) + ")";
                 }
                 else
                 {
-                    labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (alarm + 1).ToString(format) + "-" + (numMaxRange - 1).ToString(format) + ")";
+                    labelStartSetpoint.Text =  EzConnectStatus.Instance.GetModifiedLabel(SettingIdEnum.StartLevel) + " Setpoint (" + (overrideLevel + 1).ToString(format) + "-" + (numMaxRange - 1).ToString(format) + ")";
 
                 }
                 stackOverrideSetpoint.IsVisible = false;
