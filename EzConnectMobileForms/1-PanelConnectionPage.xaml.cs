@@ -24,31 +24,31 @@ namespace EzConnectMobileForms
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height); //must be called
-            double fontSizeNew0;
-            double fontSizeNew1;
+            double fontSizeMedium;
+            double fontSizeLarge;
 
-            fontSizeNew0 = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
-            fontSizeNew1 = Device.GetNamedSize(NamedSize.Large, typeof(Label));
+            fontSizeMedium = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
+            fontSizeLarge = Device.GetNamedSize(NamedSize.Large, typeof(Label));
             // In landscape, short screens get the medium font so the status labels fit. The stack
             // is vertical in landscape and horizontal in portrait.
             if (width > height) // iPhone is Landscape, Android is Landscape or Portrait
             {
                 if (height <= 320) // iPhone
                 {
-                    labelConnStatusStatic.FontSize = fontSizeNew0;
-                    labelConnStatus.FontSize = fontSizeNew0;
+                    labelConnStatusStatic.FontSize = fontSizeMedium;
+                    labelConnStatus.FontSize = fontSizeMedium;
                 }
                 else
                 {
-                    labelConnStatusStatic.FontSize = fontSizeNew1;
-                    labelConnStatus.FontSize = fontSizeNew1;
+                    labelConnStatusStatic.FontSize = fontSizeLarge;
+                    labelConnStatus.FontSize = fontSizeLarge;
                 }
                 stackMain.Orientation = StackOrientation.Vertical;
             }
             else // iPhone is Portrait
             {
-                labelConnStatusStatic.FontSize = fontSizeNew1;
-                labelConnStatus.FontSize = fontSizeNew1;
+                labelConnStatusStatic.FontSize = fontSizeLarge;
+                labelConnStatus.FontSize = fontSizeLarge;
                 stackMain.Orientation = StackOrientation.Horizontal;
             }
         }
